@@ -330,6 +330,7 @@ namespace PstSplit.ViewModels
             SetPasswordToPst = setPasswordToPst;
             PstPassword = pstPassword;
             OpenDestinationPathCommand = new RelayCommand(OpenDestinationPath);
+            HomeCommand = new RelayCommand(o => MainViewModel.Instance.CurrentView = MainViewModel.Instance.HomePage);
             // Asks for confirmation over the main window; only Yes cancels the shared token and
             // shows Stopping, and each loop notices the request at its next check.
             StopCommand = new RelayCommand((o) =>

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PstSplit
+{
+    public partial class App : Application
+    {
+    }
+}

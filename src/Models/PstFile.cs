@@ -1,0 +1,25 @@
+using PstSplit.Core;
+
+namespace PstSplit.Models
+{
+    /// <summary>
+    /// A mailbox file in the home page's list.
+    /// </summary>
+    public class PstFile : ViewModelBase
+    {
+        public string Path { get; set; }
+        public string FileName { get; set; }
+        public string Size { get; set; }
+        public string ModificationDate { get; set; }
+
+        private bool _isSelected;
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set => SetProperty(ref _isSelected, value);
+        }
+
+        public static bool IsPasswordProtected { get; set; }
+        public static string Passwordnew { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace PstSplit.Views
+{
+    public partial class HomePage : UserControl
+    {
+        public HomePage()
+        {
+            InitializeComponent();
+        }
+    }
+}
