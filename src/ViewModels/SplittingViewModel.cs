@@ -1413,7 +1413,8 @@ namespace PstSplit.ViewModels
             }
         }
         /// <summary>
-        /// Adds a node's ItemCount when it is selected and always descends into its children, so a
+        /// Adds a folder node's ItemCount when it is selected (the root and the file nodes have no
+        /// FolderPath and add nothing) and always descends into its children, so a
         /// selected folder and a selected subfolder both count. Example: a selected folder of 100
         /// items holding a selected subfolder of 20 gives 120.
         /// </summary>
@@ -1423,7 +1424,7 @@ namespace PstSplit.ViewModels
             {
                 int total = 0;
 
-                if (node.IsSelected)
+                if (node.IsSelected && node.FolderPath != null)
                 {
                     total += node.ItemCount;
                 }
@@ -1963,8 +1964,10 @@ namespace PstSplit.ViewModels
 
                     // From compares the rule address with the sender SMTP address, the sender
                     // address and the sender name; any other type is compared only with recipients
-                    // of that kind.
-                    if (type.Equals("From", StringComparison.OrdinalIgnoreCase))
+                    // of that kind. A CSV address carries no role: it is compared as From is, and
+                    // with every To, CC and BCC recipient.
+                    bool isCsv = type.Equals("CSV", StringComparison.OrdinalIgnoreCase);
+                    if (isCsv || type.Equals("From", StringComparison.OrdinalIgnoreCase))
                     {
                         if (IsSameEmail(msg.SenderSmtpAddress, email) ||
                             IsSameEmail(msg.SenderEmailAddress, email) ||
@@ -1973,7 +1976,7 @@ namespace PstSplit.ViewModels
                             return true;
                         }
                     }
-                    else
+                    if (!type.Equals("From", StringComparison.OrdinalIgnoreCase))
                     {
                         if (msg.Recipients == null)
                             continue;
@@ -1990,7 +1993,7 @@ namespace PstSplit.ViewModels
                                 _ => ""
                             };
 
-                            if (!recipientType.Equals(type, StringComparison.OrdinalIgnoreCase))
+                            if (isCsv ? recipientType == "" : !recipientType.Equals(type, StringComparison.OrdinalIgnoreCase))
                                 continue;
 
                             if (IsSameEmail(recipient.EmailAddress, email) ||

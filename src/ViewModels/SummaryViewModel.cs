@@ -399,15 +399,15 @@ namespace PstSplit.ViewModels
         }
 
         /// <summary>
-        /// Counts selected nodes in this subtree, recursing through all children regardless of the
-        /// parent's selection. If any error occurs, 0 is returned for the whole subtree.
+        /// Counts selected folder nodes in this subtree, recursing through all children regardless
+        /// of the parent's selection. If any error occurs, 0 is returned for the whole subtree.
         /// </summary>
         private int CountFolders(SourceNode node)
         {
             try
             {
                 int count = 0;
-                if (node.IsSelected)
+                if (node.IsSelected && node.FolderPath != null)
                 {
                     count++;
                 }
@@ -447,7 +447,8 @@ namespace PstSplit.ViewModels
         }
 
         /// <summary>
-        /// Adds the ItemCount of every selected node in this subtree. Children are visited even
+        /// Adds the ItemCount of every selected folder node in this subtree; the root and the file
+        /// nodes, built without a FolderPath, are not folders. Children are visited even
         /// when the parent is not selected, so a selected child under an unselected parent still
         /// counts. For example, an unselected root with selected children holding 10 and 5 items
         /// gives 15.
@@ -457,7 +458,7 @@ namespace PstSplit.ViewModels
             try
             {
                 int count = 0;
-                if (node.IsSelected)
+                if (node.IsSelected && node.FolderPath != null)
                 {
                     count += node.ItemCount;
                 }

@@ -45,6 +45,10 @@ namespace PstSplit.Tests
             Assert.False(dict[a + @"\Inbox"]);
             Assert.False(dict[a + @"\Inbox\Work"]);
             Assert.True(dict[a + @"\Sent Items"]);
+
+            SourceNode rebuilt = new ViewPageViewModel(files, dict, dir).Nodes[0].Children[0];
+            Assert.Equal(new[] { false, false, true },
+                new[] { rebuilt.Children[0].IsSelected, rebuilt.Children[0].Children[0].IsSelected, rebuilt.Children[1].IsSelected });
         }
 
         [Fact]

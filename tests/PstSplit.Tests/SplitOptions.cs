@@ -26,8 +26,8 @@ namespace PstSplit.Tests
             SkipDeletedItems, SkipJunkFolder, IsBySender, SenderText, IsByMailId, MailIdText,
             IsByFolder, IsSeparatePstForEachFolder, IsSinglePstForAllFolders, IsFolderSplitBySize, FolderSplitSizeInBytes);
 
-        public SplittingViewModel Splitter(string destination) => new SplittingViewModel(
-            new List<PstFile>(), new ObservableCollection<SourceNode>(), IsBySize, SplitSizeInBytes, destination,
+        public SplittingViewModel Splitter(string destination, ObservableCollection<SourceNode> nodes = null) => new SplittingViewModel(
+            new List<PstFile>(), nodes ?? new ObservableCollection<SourceNode>(), IsBySize, SplitSizeInBytes, destination,
             IsByDate, StartDate, EndDate, SingleDate, IsByYear, FromYear, ToYear, IsBySubject, SubjectText,
             IsByCategory, IncludeMail, IncludeCalendar, IncludeContact, IncludeNote, IncludeTask, IncludeJournal,
             SkipDeletedItems, SkipJunkFolder, IsBySender, SenderText, IsByMailId, MailIdText,

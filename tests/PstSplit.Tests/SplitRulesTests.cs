@@ -50,7 +50,7 @@ namespace PstSplit.Tests
         }
 
         [Fact]
-        public void MailIdRulesMatchTheSenderOrRecipientsOfTheirKind()
+        public void MailIdRulesMatchTheSenderOrRecipientsOfTheirKindAndCsvAddressesEither()
         {
             var message = new MapiMessage { SenderSmtpAddress = "ann@contoso.com" };
             message.Recipients.Add(Recipient(MapiRecipientType.MAPI_TO, "bob@example.com"));
@@ -67,6 +67,9 @@ namespace PstSplit.Tests
             Assert.False(Matches("To|carol@example.com"));
             Assert.False(Matches("From|bob@example.com"));
             Assert.False(Matches("bob@example.com"));
+            Assert.True(Matches("CSV|frank@example.org, CSV|carol@example.com"));
+            Assert.True(Matches("CSV|ann@contoso.com"));
+            Assert.False(Matches("CSV|frank@example.org"));
         }
 
         [Fact]

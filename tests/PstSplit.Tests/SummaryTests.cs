@@ -35,19 +35,22 @@ namespace PstSplit.Tests
         }
 
         [Fact]
-        public void TotalsCountEverySelectedNodeEvenUnderAnUnselectedParent()
+        public void TotalsCountEverySelectedFolderEvenUnderAnUnselectedParent()
         {
-            var inbox = new SourceNode { Name = "Inbox", ItemCount = 10 };
-            inbox.Children.Add(new SourceNode { Name = "Work", ItemCount = 5, IsSelected = true });
-            var store = new SourceNode { Name = "a.pst" };
+            var inbox = new SourceNode { Name = "Inbox", FolderPath = @"a.pst\Inbox", ItemCount = 10 };
+            inbox.Children.Add(new SourceNode { Name = "Work", FolderPath = @"a.pst\Inbox\Work", ItemCount = 5, IsSelected = true });
+            var store = new SourceNode { Name = "a.pst", ItemCount = 18, IsSelected = true };
             store.Children.Add(inbox);
-            store.Children.Add(new SourceNode { Name = "Sent Items", ItemCount = 3, IsSelected = true });
-            var root = new SourceNode { Name = "Root" };
+            store.Children.Add(new SourceNode { Name = "Sent Items", FolderPath = @"a.pst\Sent Items", ItemCount = 3, IsSelected = true });
+            var root = new SourceNode { Name = "Root", IsSelected = true };
             root.Children.Add(store);
+            var nodes = new ObservableCollection<SourceNode> { root };
+            var options = new SplitOptions { IsBySize = true };
 
-            var summary = new SplitOptions { IsBySize = true }.Summary(new ObservableCollection<SourceNode> { root });
+            var summary = options.Summary(nodes);
 
             Assert.Equal((2, 8), (summary.TotalFolders, summary.TotalItems));
+            Assert.Equal(8, TestStores.Call<int>(options.Splitter(TestStores.NewFolder(), nodes), "GetTotalSelectedItems"));
         }
     }
 }
