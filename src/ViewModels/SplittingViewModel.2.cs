@@ -1733,11 +1733,10 @@ namespace PstSplit.ViewModels
             string email = msg.SenderEmailAddress ?? "";
             try
             {
-                // The first property of any kind whose string value holds "@" is used as the
-                // sender address, which can be a recipient or a body text rather than the sender.
-                foreach (MapiProperty property in msg.Properties.Values)
+                // The first of the sender's address and SMTP address that holds "@" is used as
+                // the sender address.
+                foreach (string propertyValue in new[] { msg.SenderEmailAddress, msg.SenderSmtpAddress })
                 {
-                    string propertyValue = property.GetString();
                     if (!string.IsNullOrWhiteSpace(propertyValue) &&
                         propertyValue.Contains("@"))
                     {

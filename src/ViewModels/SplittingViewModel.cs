@@ -1908,9 +1908,9 @@ namespace PstSplit.ViewModels
             }
         }
         /// <summary>
-        /// Scans the message's properties in collection order and returns the first string value
-        /// that contains an @ sign; only when none does, or when reading a property throws, is
-        /// SenderEmailAddress returned, or an empty string if that is null.
+        /// Returns the first of the sender's address and SMTP address that contains an @ sign;
+        /// only when neither does, or when reading one throws, is SenderEmailAddress returned, or
+        /// an empty string if that is null.
         /// </summary>
         private string GetSenderEmail(MapiMessage msg)
         {
@@ -1918,10 +1918,8 @@ namespace PstSplit.ViewModels
 
             try
             {
-                foreach (MapiProperty prop in msg.Properties.Values)
+                foreach (string value in new[] { msg.SenderEmailAddress, msg.SenderSmtpAddress })
                 {
-                    string value = prop.GetString();
-
                     if (!string.IsNullOrWhiteSpace(value) &&
                         value.Contains("@"))
                     {

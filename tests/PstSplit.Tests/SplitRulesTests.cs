@@ -47,6 +47,8 @@ namespace PstSplit.Tests
             Assert.True(Keeps(sender, "IsMessageInSenderFilter", new MapiMessage { SenderEmailAddress = "ann@Contoso.com" }, (FolderInfo)null));
             Assert.True(Keeps(sender, "IsMessageInSenderFilter", new MapiMessage { SenderName = "Ann Lee", SenderEmailAddress = "ann@example.com" }, (FolderInfo)null));
             Assert.False(Keeps(sender, "IsMessageInSenderFilter", new MapiMessage { SenderName = "Bob", SenderEmailAddress = "bob@example.com" }, (FolderInfo)null));
+            Assert.False(Keeps(sender, "IsMessageInSenderFilter", new MapiMessage { Subject = "For lee@example.com", SenderName = "Bob", SenderEmailAddress = "bob@example.com" }, (FolderInfo)null));
+            Assert.True(Keeps(sender, "IsMessageInSenderFilter", new MapiMessage { Subject = "Hi", SenderEmailAddress = "/O=CONTOSO/CN=ANN", SenderSmtpAddress = "ann@contoso.com" }, (FolderInfo)null));
         }
 
         [Fact]
