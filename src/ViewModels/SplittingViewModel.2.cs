@@ -640,6 +640,7 @@ namespace PstSplit.ViewModels
             {
                 foreach (var pstFile in _selectedFiles)
                 {
+                    if (_cts.IsCancellationRequested) break;
                     if (pstFile == null) continue;
                     if (!File.Exists(pstFile.Path))
                     {
@@ -682,6 +683,7 @@ namespace PstSplit.ViewModels
 
                             foreach (var selectedFolderNode in selectedFolders)
                             {
+                                if (_cts.IsCancellationRequested) break;
                                 try
                                 {
                                     var sourceFolder = GetFolderByPath(
@@ -734,6 +736,7 @@ namespace PstSplit.ViewModels
 
                             foreach (var selectedFolderNode in selectedFolders)
                             {
+                                if (_cts.IsCancellationRequested) break;
                                 try
                                 {
                                     _partNumber = 1;
@@ -802,10 +805,15 @@ namespace PstSplit.ViewModels
 
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        processedFile.Status = "Completed";
+                        processedFile.Status = _cts.IsCancellationRequested ? "Stopped by user" : "Completed";
                     });
                 }
 
+                if (_cts.IsCancellationRequested)
+                {
+                    Status = "Stopped by user";
+                    return;
+                }
                 Progress = 100;
                 Status = "Completed";
                 IsProcessing = false;

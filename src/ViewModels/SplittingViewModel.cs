@@ -792,7 +792,7 @@ namespace PstSplit.ViewModels
         /// one output, or gives each selected folder its own output named after that folder. In
         /// both layouts CopyFolderRecursive may rotate to further parts when the folder size limit
         /// is on. Missing files are skipped without a row, and a stop request is noticed inside
-        /// CopyFolderRecursive's message loop.
+        /// CopyFolderRecursive's message loop and before each file and folder.
         /// </summary>
         private async Task StartFolderSplitAsync(int totalItems)
         {
@@ -800,6 +800,8 @@ namespace PstSplit.ViewModels
             {
                 foreach (var pstFile in _selectedFiles)
                 {
+                    if (_cts.IsCancellationRequested)
+                        break;
                     if (pstFile == null)
                         continue;
                     if (!File.Exists(pstFile.Path))
@@ -838,6 +840,8 @@ namespace PstSplit.ViewModels
 
                             foreach (var selectedFolderNode in selectedFolders)
                             {
+                                if (_cts.IsCancellationRequested)
+                                    break;
                                 try
                                 {
                                     FolderInfo? sourceFolder = GetFolderByPath(sourcePst, pstFile.Path, selectedFolderNode.FolderPath);
@@ -869,6 +873,8 @@ namespace PstSplit.ViewModels
 
                             foreach (var selectedFolderNode in selectedFolders)
                             {
+                                if (_cts.IsCancellationRequested)
+                                    break;
                                 try
                                 {
                                     // Numbering and byte count restart for every folder, and the
@@ -908,11 +914,16 @@ namespace PstSplit.ViewModels
                         }
                     }
                     // Each file's row is set to Completed after its folders, whether or not single
-                    // folder copies were logged as failures.
+                    // folder copies were logged as failures, unless the run was stopped.
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        processedFile.Status = "Completed";
+                        processedFile.Status = _cts.IsCancellationRequested ? "Stopped by user" : "Completed";
                     });
+                }
+                if (_cts.IsCancellationRequested)
+                {
+                    Status = "Stopped by user";
+                    return;
                 }
                 Progress = 100;
                 Status = "Completed";
