@@ -406,6 +406,7 @@ namespace PstSplit.ViewModels
                                 continue;
                             }
 
+                            bool hasFailedOutput = false;
                             foreach (var categoryOutput in selectedCategories)
                             {
                                 if (_cts.IsCancellationRequested)
@@ -439,6 +440,7 @@ namespace PstSplit.ViewModels
                                 if (string.IsNullOrWhiteSpace(outputPath))
                                 {
                                     processedFile.Status = "Failed";
+                                    hasFailedOutput = true;
                                     continue;
                                 }
 
@@ -572,7 +574,7 @@ namespace PstSplit.ViewModels
 
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                processedFile.Status = "Completed";
+                                processedFile.Status = hasFailedOutput ? "Failed" : "Completed";
                             });
                         }
                     }

@@ -534,6 +534,7 @@ namespace PstSplit.ViewModels
                                     MessageBoxImage.Information);
                                 continue;
                             }
+                            bool hasFailedOutput = false;
                             foreach (var categoryName in categoryOutputs)
                             {
                                 // Every cancellation exit disposes the current output before
@@ -570,6 +571,7 @@ namespace PstSplit.ViewModels
                                 if (string.IsNullOrWhiteSpace(outputPath))
                                 {
                                     processedFile.Status = "Failed";
+                                    hasFailedOutput = true;
                                     continue;
                                 }
                                 // Every output uses the Unicode format, and the password and
@@ -703,11 +705,12 @@ namespace PstSplit.ViewModels
                             }
                             // Cleared after the last type so no type filtering carries into the
                             // next file; the file is marked Completed even when single folders
-                            // failed and were only logged.
+                            // failed and were only logged, but stays Failed when an output could
+                            // not be named.
                             _activeCategoryOutput = null;
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                processedFile.Status = "Completed";
+                                processedFile.Status = hasFailedOutput ? "Failed" : "Completed";
                             });
                         }
                     }
