@@ -516,7 +516,7 @@ namespace PstSplit.ViewModels
 
                                                     try
                                                     {
-                                                        if (folders == null || !folders.IsSelected) continue;
+                                                        if (folders == null || (!folders.IsSelected && !HasSelectedChild(folders))) continue;
                                                         var sourceFolder = GetFolderByPath(sourcePst, pstFile.Path, folders.FolderPath);
                                                         if (sourceFolder == null)
                                                             continue;
@@ -867,7 +867,8 @@ namespace PstSplit.ViewModels
                 }
                 if (node == null) return;
                 // A folder that is not selected itself is still walked when a descendant is
-                // selected, so that the selected descendant keeps its place in the hierarchy.
+                // selected, so that the selected descendant keeps its place in the hierarchy; its
+                // own messages are not copied.
                 bool hasSelectedChild =
     node.Children != null &&
     node.Children.Any(x => x.IsSelected || HasSelectedChild(x));
@@ -935,7 +936,7 @@ namespace PstSplit.ViewModels
                     }
                     var messages = sourceFolder.GetContents();
 
-                    if (messages != null)
+                    if (messages != null && node.IsSelected)
                     {
                         int copiedInThisFolder = 0;
                         foreach (MessageInfo msgInfo in messages)

@@ -582,9 +582,9 @@ namespace PstSplit.ViewModels
                                 string pstDisplayName = Path.GetFileNameWithoutExtension(outputPath);
                                 _outputPst.Store.ChangeDisplayName(pstDisplayName);
                                 // Only selected second-level nodes whose Name equals this file's
-                                // name are walked, and under them only selected folder nodes; each
-                                // is located in the source by path and copied under the output
-                                // root.
+                                // name are walked, and under them only folder nodes that are
+                                // selected or hold a selected descendant; each is located in the
+                                // source by path and copied under the output root.
                                 foreach (var rootNode in _nodes)
                                 {
                                     if (_cts.IsCancellationRequested)
@@ -651,7 +651,7 @@ namespace PstSplit.ViewModels
                                                     }
                                                     try
                                                     {
-                                                        if (folderNode == null || !folderNode.IsSelected)
+                                                        if (folderNode == null || (!folderNode.IsSelected && !HasSelectedChild(folderNode)))
                                                             continue;
 
                                                         // A folder node whose path does not resolve in the
@@ -997,7 +997,8 @@ namespace PstSplit.ViewModels
                     return;
 
                 // A folder is visited if it or any node below it is selected, so a selected
-                // subfolder under an unselected parent is still reached.
+                // subfolder under an unselected parent is still reached; the unselected parent is
+                // only created to hold it, and its own messages are not copied.
                 bool hasSelectedChild = node.Children != null &&
                                         node.Children.Any(x => x.IsSelected || HasSelectedChild(x));
 
@@ -1074,7 +1075,7 @@ namespace PstSplit.ViewModels
                     }
                     MessageInfoCollection messages = sourceFolder.GetContents();
 
-                    if (messages != null)
+                    if (messages != null && node.IsSelected)
                     {
                         // Counts only messages actually added, so in trial mode the loop for this
                         // folder ends after 20 copied items however many were filtered out first;
