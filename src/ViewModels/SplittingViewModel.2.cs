@@ -696,10 +696,12 @@ namespace PstSplit.ViewModels
                                     if (sourceFolder == null)
                                         continue;
 
+                                    // The folder is copied under its source parent path, which
+                                    // rollover and the subfolders rebuild as well.
                                     await CopyFolderRecursive(
                                         selectedFolderNode,
                                         sourceFolder,
-                                        _outputPst.RootFolder,
+                                        CreateFolderStructure(_outputPst, selectedFolderNode.FolderPath.Substring(0, selectedFolderNode.FolderPath.LastIndexOf('\\')), pstFile.Path),
                                         sourcePst,
                                         totalItems,
                                         pstFile.Path,
@@ -764,10 +766,12 @@ namespace PstSplit.ViewModels
                                     ApplyPstPassword(_outputPst);
                                     _outputPst.Store.ChangeDisplayName(Path.GetFileNameWithoutExtension(outputPath));
 
+                                    // The folder is copied under its source parent path, which
+                                    // rollover and the subfolders rebuild as well.
                                     await CopyFolderRecursive(
                                         selectedFolderNode,
                                         sourceFolder,
-                                        _outputPst.RootFolder,
+                                        CreateFolderStructure(_outputPst, selectedFolderNode.FolderPath.Substring(0, selectedFolderNode.FolderPath.LastIndexOf('\\')), pstFile.Path),
                                         sourcePst,
                                         totalItems,
                                         pstFile.Path,
@@ -778,11 +782,10 @@ namespace PstSplit.ViewModels
                                     {
                                         if (_outputPst != null)
                                         {
-                                            // Classes here are applied from the copied folder
-                                            // itself, because this output's root holds only that
-                                            // folder's branch.
+                                            // The output holds the copied folder under its source
+                                            // path, so classes are applied from the source root.
                                             ApplyOutputFolderClassesRecursively(
-                                                sourceFolder,
+                                                sourcePst.RootFolder,
                                                 _outputPst.RootFolder,
                                                 true);
                                             _outputPst.Dispose();

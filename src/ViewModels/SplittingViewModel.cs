@@ -827,7 +827,8 @@ namespace PstSplit.ViewModels
                         if (_isSinglePstForAllFolders)
                         {
                             // One output per file: numbering and byte count restart here, and
-                            // every selected folder is copied under the same root.
+                            // every selected folder is copied under its source parent path in the
+                            // same root, as rotation and the subfolders rebuild that path too.
                             _partNumber = 1;
                             _currentPstSize = 0;
 
@@ -851,7 +852,7 @@ namespace PstSplit.ViewModels
                                     if (sourceFolder == null)
                                         continue;
 
-                                    await CopyFolderRecursive(selectedFolderNode, sourceFolder, _outputPst.RootFolder, sourcePst, totalItems, pstFile.Path, processedFile, desPath);
+                                    await CopyFolderRecursive(selectedFolderNode, sourceFolder, CreateFolderStructure(_outputPst, selectedFolderNode.FolderPath.Substring(0, selectedFolderNode.FolderPath.LastIndexOf('\\')), pstFile.Path), sourcePst, totalItems, pstFile.Path, processedFile, desPath);
                                 }
                                 catch (Exception ex)
                                 {
@@ -898,7 +899,7 @@ namespace PstSplit.ViewModels
                                     ApplyPstPassword(_outputPst);
                                     _outputPst.Store.ChangeDisplayName(Path.GetFileNameWithoutExtension(outputPath));
 
-                                    await CopyFolderRecursive(selectedFolderNode, sourceFolder, _outputPst.RootFolder, sourcePst, totalItems, pstFile.Path, processedFile, desPath);
+                                    await CopyFolderRecursive(selectedFolderNode, sourceFolder, CreateFolderStructure(_outputPst, selectedFolderNode.FolderPath.Substring(0, selectedFolderNode.FolderPath.LastIndexOf('\\')), pstFile.Path), sourcePst, totalItems, pstFile.Path, processedFile, desPath);
 
                                     try
                                     {
