@@ -126,6 +126,7 @@ namespace PstSplit.ViewModels
         private ObservableCollection<string> _processedFiles
             = new ObservableCollection<string>();
         private string _activeCategoryOutput = null;
+        private string _activeFolderOutput = null;
 
         public bool SetPasswordToPst
         {
@@ -745,6 +746,7 @@ namespace PstSplit.ViewModels
                                 {
                                     _partNumber = 1;
                                     _currentPstSize = 0;
+                                    _activeFolderOutput = selectedFolderNode.Name;
 
                                     var sourceFolder = GetFolderByPath(
                                         sourcePst,
@@ -1027,7 +1029,7 @@ namespace PstSplit.ViewModels
                                             {
                                                 nextPst = GetFolderOutputPstPath(
                                                     pstPath,
-                                                    node.Name,
+                                                    _activeFolderOutput,
                                                     _partNumber);
                                             }
                                             else

@@ -139,6 +139,11 @@ namespace PstSplit.ViewModels
         /// </summary>
         private string? _activeCategoryOutput = null;
         /// <summary>
+        /// Name of the selected folder whose own output is being written in separate-output folder
+        /// mode, read by size rotation to name the next part.
+        /// </summary>
+        private string? _activeFolderOutput = null;
+        /// <summary>
         /// Bytes added to the current part as measured by GetMessageSize; reset to 0 whenever a new
         /// output file is started.
         /// </summary>
@@ -886,6 +891,7 @@ namespace PstSplit.ViewModels
                                     // that does not resolve leaves no empty file behind.
                                     _partNumber = 1;
                                     _currentPstSize = 0;
+                                    _activeFolderOutput = selectedFolderNode.Name;
 
                                     FolderInfo? sourceFolder = GetFolderByPath(sourcePst, pstFile.Path, selectedFolderNode.FolderPath);
                                     if (sourceFolder == null)
@@ -1174,7 +1180,7 @@ namespace PstSplit.ViewModels
                                             {
                                                 // SEPARATE PST EACH FOLDER:
                                                 // folder name + date/time + part number
-                                                nextPst = GetFolderOutputPstPath(pstPath, node.Name, _partNumber);
+                                                nextPst = GetFolderOutputPstPath(pstPath, _activeFolderOutput, _partNumber);
                                             }
                                             else
                                             {
