@@ -19,7 +19,7 @@ namespace PstSplit.Models
             set => SetProperty(ref _isSelected, value);
         }
 
-        public static bool IsPasswordProtected { get; set; }
-        public static string Passwordnew { get; set; }
+        public bool IsPasswordProtected { get; set; }
+        public string Passwordnew { get; set; }
     }
 }

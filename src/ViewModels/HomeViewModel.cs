@@ -118,10 +118,7 @@ namespace PstSplit.ViewModels
                                 {
                                     if (pst.Store.IsPasswordProtected)
                                     {
-                                        // These are static members, so a password entered here is
-                                        // shared by every file instead of being kept on newFile,
-                                        // and the last one entered wins.
-                                        Models.PstFile.IsPasswordProtected = true;
+                                        newFile.IsPasswordProtected = true;
                                         string enteredPassword = AskPstPassword(System.IO.Path.GetFileName(fileName));
 
                                         // If the dialog is cancelled or left blank, the file is
@@ -138,7 +135,7 @@ namespace PstSplit.ViewModels
                                             continue;
                                         }
 
-                                        Models.PstFile.Passwordnew = enteredPassword;
+                                        newFile.Passwordnew = enteredPassword;
                                     }
 
                                     // The file is added only after it has passed the corruption
@@ -198,8 +195,31 @@ namespace PstSplit.ViewModels
                                     IsSelected = false
                                 };
 
-                                // Files found in a folder are neither tested for corruption nor
-                                // asked for a password.
+                                // Files found in a folder get the same corruption and password
+                                // checks as files added one by one.
+                                if (!IsValidPstFile(fileName))
+                                {
+                                    MessageBox.Show("This PST file is corrupted or open in another platform:\n" + info.Name, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Warning);
+                                    continue;
+                                }
+
+                                using (var pst = Aspose.Email.Storage.Pst.PersonalStorage.FromFile(fileName))
+                                {
+                                    if (pst.Store.IsPasswordProtected)
+                                    {
+                                        newFile.IsPasswordProtected = true;
+                                        string enteredPassword = AskPstPassword(info.Name);
+
+                                        if (string.IsNullOrWhiteSpace(enteredPassword) || !pst.Store.IsPasswordValid(enteredPassword))
+                                        {
+                                            MessageBox.Show("Invalid PST password. Please enter correct password.", CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                                            continue;
+                                        }
+
+                                        newFile.Passwordnew = enteredPassword;
+                                    }
+                                }
+
                                 PstFiles.Add(newFile);
                                 SubscribeFileSelection(newFile);
                                 this.RefreshIsAllSelected();
