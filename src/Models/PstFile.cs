@@ -20,6 +20,6 @@ namespace PstSplit.Models
         }
 
         public bool IsPasswordProtected { get; set; }
-        public string Passwordnew { get; set; }
+        public string Password { get; set; }
     }
 }

@@ -135,7 +135,7 @@ namespace PstSplit.ViewModels
                                             continue;
                                         }
 
-                                        newFile.Passwordnew = enteredPassword;
+                                        newFile.Password = enteredPassword;
                                     }
 
                                     // The file is added only after it has passed the corruption
@@ -216,7 +216,7 @@ namespace PstSplit.ViewModels
                                             continue;
                                         }
 
-                                        newFile.Passwordnew = enteredPassword;
+                                        newFile.Password = enteredPassword;
                                     }
                                 }
 
